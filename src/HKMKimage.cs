@@ -125,13 +125,13 @@ namespace ResImageMaker
                 if (args.Length > 1 && args[1].Equals("-filesinfo"))
                 {
                     //save files infomation
-                    if (!saveCurFilesInfo(config, resDir, "FirstDisk", quariren.log))
+                    if (saveCurFilesInfo(config, resDir, "FirstDisk", quariren.log))
                     {
                         String msg = String.Format("Current \\A Files Info saved!");
                         System.Windows.Forms.MessageBox.Show(msg);
                     }
 
-                    if (!saveCurFilesInfo(config, resDir, "SecondDisk", quariren.log))
+                    if (saveCurFilesInfo(config, resDir, "SecondDisk", quariren.log))
                     {
                         String msg = String.Format("Current \\B Files Info saved!");
                         System.Windows.Forms.MessageBox.Show(msg);
@@ -313,9 +313,8 @@ namespace ResImageMaker
 
                 // The tool is looked up next to this executable, not in the working directory.
                 p.StartInfo.FileName = getFullPathWithoutDot(System.Windows.Forms.Application.StartupPath, "mkcramfs.exe");
-                // Arguments are joined with single spaces and no quoting, so each path must be a
-                // single token.
-                p.StartInfo.Arguments = srcPath + " " + destImgPath;
+                // Each path is quoted, so a path that holds a space stays one argument.
+                p.StartInfo.Arguments = String.Format("\"{0}\" \"{1}\"", srcPath, destImgPath);
                 if (option != "")
                 {
                     p.StartInfo.Arguments += " -align " + option;
@@ -406,9 +405,7 @@ namespace ResImageMaker
                 else if (relativePath.Length > 2 && relativePath[1] == '.' && relativePath[2] == '\\')
                 {
                     relativePath = relativePath.Substring(3);
-                    // This assumes root still contains a backslash, because LastIndexOf returns -1
-                    // otherwise.
-                    root = root.Substring(0, root.LastIndexOf('\\'));
+                    root = root.Substring(0, root.LastIndexOfAny(new char[] { '\\', '/' }));
                 }
                 else
                 {
