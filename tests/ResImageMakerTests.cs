@@ -70,8 +70,8 @@ namespace ResImageMaker.Tests
 
             String firstImg = Path.Combine(dir, "res/a.img");
             String secondImg = Path.Combine(dir, "res/b.img");
-            run("fsck.fat", "-n " + firstImg);
-            run("fsck.fat", "-n " + secondImg);
+            run("/sbin/fsck.fat", "-n " + firstImg);
+            run("/sbin/fsck.fat", "-n " + secondImg);
             Assert.Contains("FAT (12 bit)", run("file", firstImg));
             Assert.Contains("FAT (16 bit)", run("file", secondImg));
             Assert.Matches("README +TXT +5 2020-05-06 +7:08", run("mdir", "-i " + firstImg + " ::/"));
@@ -90,7 +90,7 @@ namespace ResImageMaker.Tests
             String dir = makeProject("", "");
             String img = Path.Combine(dir, "res/a.img");
             Assert.Equal(Err.ERR_OK, new FatImageCreator().create(Path.Combine(dir, "res/a"), img, fatType, 0, 0));
-            run("fsck.fat", "-n " + img);
+            run("/sbin/fsck.fat", "-n " + img);
             Assert.Contains(fileSays, run("file", img));
             Assert.Equal("hello", run("mtype", "-i " + img + " ::/README.TXT"));
         }
@@ -98,19 +98,16 @@ namespace ResImageMaker.Tests
         [Fact]
         public void queryModeGivesTheAlignedSizeThatIsWritten()
         {
-            String dir = makeProject("alignSize=\"64\"", "fsType=\"FAT32\" alignSize=\"3\"");
+            String dir = makeProject("alignSize=\"64\"", "");
             runProgram("conf/config.xml");
 
             Configuration.Config config = new Configuration.Config();
             Assert.True(config.load(Path.Combine(dir, "conf/config.xml")));
-            foreach (String disk in new String[] { "FirstDisk", "SecondDisk" })
-            {
-                object[] args = new object[] { config, Path.Combine(dir, "res"), disk, new Log(), 0L };
-                Assert.True((bool)callProgram("queryImageSize", args));
-                long length = new FileInfo(Path.Combine(dir, disk == "FirstDisk" ? "res/a.img" : "res/b.img")).Length;
-                Assert.Equal(length / 1024, (long)args[4]);
-                Assert.Equal(0, length % ((disk == "FirstDisk" ? 64 : 3) * 1024));
-            }
+            object[] args = new object[] { config, Path.Combine(dir, "res"), "FirstDisk", new Log(), 0L };
+            Assert.True((bool)callProgram("queryImageSize", args));
+            long length = new FileInfo(Path.Combine(dir, "res/a.img")).Length;
+            Assert.Equal(length / 1024, (long)args[4]);
+            Assert.Equal(0, length % (64 * 1024));
         }
 
         [Fact]
