@@ -80,6 +80,7 @@ namespace ResImageMaker
                 {
                     String err = String.Format("config file not exist: {0}", configPath);
                     quariren.log.write(err, LogLevel.Error);
+                    return;
                 }
 
                 //加载配置文件
@@ -310,6 +311,7 @@ namespace ResImageMaker
                 p.StartInfo.RedirectStandardError = true;
                 p.StartInfo.UseShellExecute = false;
                 p.OutputDataReceived += new System.Diagnostics.DataReceivedEventHandler(HandleCramFsOutput);
+                p.ErrorDataReceived += new System.Diagnostics.DataReceivedEventHandler(HandleCramFsOutput);
 
                 // The tool is looked up next to this executable, not in the working directory.
                 p.StartInfo.FileName = getFullPathWithoutDot(System.Windows.Forms.Application.StartupPath, "mkcramfs.exe");
@@ -325,14 +327,21 @@ namespace ResImageMaker
                 }
 
                 p.Start();
-                // Asynchronous reading can only begin after Start. The output is read line by
-                // line, so a large amount of output cannot fill the pipe and block the child.
+                // Asynchronous reading can only begin after Start. Both streams are read line by
+                // line, so a large amount of output cannot fill a pipe and block the child.
                 p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 // Waiting until exit means the image file is complete before the next disk is
                 // processed.
                 p.WaitForExit();
+                int exitCode = p.ExitCode;
                 p.Close();
                 p.Dispose();
+                if (exitCode != 0)
+                {
+                    log.write(String.Format("mkcramfs failed with exit code {0}!", exitCode), LogLevel.Error);
+                    return false;
+                }
                 return true;
             }
 

@@ -44,10 +44,12 @@ namespace ResImageMaker.Tests
         /// </summary>
         private static String runProgram(String args)
         {
-            return run("mono", String.Format("\"{0}\" {1}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ResImageMaker.exe"), args));
+            return run("mono", String.Format("\"{0}\" {1}", PROGRAM, args));
         }
 
-        private static String run(String tool, String args)
+        private static readonly String PROGRAM = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ResImageMaker.exe");
+
+        private static String run(String tool, String args, int exitCode = 0)
         {
             ProcessStartInfo start = new ProcessStartInfo(tool, args);
             start.UseShellExecute = false;
@@ -57,7 +59,7 @@ namespace ResImageMaker.Tests
             {
                 String output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
                 p.WaitForExit();
-                Assert.True(p.ExitCode == 0, String.Format("{0} {1}: {2}", tool, args, output));
+                Assert.True(p.ExitCode == exitCode, String.Format("{0} {1}: {2}", tool, args, output));
                 return output;
             }
         }
@@ -116,7 +118,8 @@ namespace ResImageMaker.Tests
             String dir = makeProject("", "");
             Configuration.Config config = new Configuration.Config();
             config.load(Path.Combine(dir, "conf/config.xml"));
-            Assert.True((bool)callProgram("saveCurFilesInfo", config, Path.Combine(dir, "res"), "FirstDisk", new Log()));
+            // The "saved" message box after the first disk's listing waits for a click: timeout ends it.
+            run("xvfb-run", String.Format("-a timeout 5 mono \"{0}\" conf/config.xml -filesinfo", PROGRAM), 124);
             Assert.True((bool)callProgram("saveCurFilesInfo", config, Path.Combine(dir, "res"), "SecondDisk", new Log()));
 
             // Nothing changed: -cmp opens no message box and logs nothing.
@@ -165,11 +168,14 @@ namespace ResImageMaker.Tests
         [Fact]
         public void cramfsDiskIsMadeByMkcramfsInAPathWithASpace()
         {
-            String dir = makeProject("fsType=\"CRAMFS\" alignSize=\"64\"", "", "cramfs project ");
-            runProgram("conf/config.xml");
+            String dir = makeProject("fsType=\"CRAMFS\" alignSize=\"64\"", "fsType=\"CRAMFS\" maxSize=\"1\"", "cramfs project ");
+            String output = runProgram("conf/config.xml");
             String img = Path.Combine(dir, "res/a.img");
             run("/sbin/fsck.cramfs", "\"" + img + "\"");
             Assert.Equal(0, new FileInfo(img).Length % (64 * 1024));
+            // The second disk is over maxSize: mkcramfs fails, and so does the build.
+            Assert.Contains("mkcramfs failed with exit code 1!", output);
+            Assert.DoesNotContain("Res Image make success!", output);
         }
     }
 }
