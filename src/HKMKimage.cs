@@ -57,13 +57,13 @@ namespace ResImageMaker
         {
             try
             {
-                ResImageMaker quariren = new ResImageMaker();
+                ResImageMaker maker = new ResImageMaker();
 
                 //检查参数个数
                 if (args.Length < 1)
                 {
-                    quariren.log.write("should receive one parameter of config file!", LogLevel.Error);
-                    paramExplain(quariren.log);
+                    maker.log.write("should receive one parameter of config file!", LogLevel.Error);
+                    paramExplain(maker.log);
                     return;
                 }
 
@@ -79,7 +79,7 @@ namespace ResImageMaker
                 if (!System.IO.File.Exists(configPath))
                 {
                     String err = String.Format("config file not exist: {0}", configPath);
-                    quariren.log.write(err, LogLevel.Error);
+                    maker.log.write(err, LogLevel.Error);
                     return;
                 }
 
@@ -87,7 +87,7 @@ namespace ResImageMaker
                 Configuration.Config config = new Configuration.Config();
                 if (!config.load(configPath))
                 {
-                    quariren.log.write("load config file failed!", LogLevel.Error);
+                    maker.log.write("load config file failed!", LogLevel.Error);
                     return;
                 }
 
@@ -105,13 +105,13 @@ namespace ResImageMaker
                     long firstDisk, secondDisk;
                     // Both disks must report a size before the result is shown. The first failure
                     // ends the run with a message box.
-                    Boolean isSuccess = queryImageSize(config, resDir, "FirstDisk", quariren.log, out firstDisk);
+                    Boolean isSuccess = queryImageSize(config, resDir, "FirstDisk", maker.log, out firstDisk);
                     if (!isSuccess)
                     {
                         System.Windows.Forms.MessageBox.Show("Query image size error!");
                         return;
                     }
-                    isSuccess = queryImageSize(config, resDir, "SecondDisk", quariren.log, out secondDisk);
+                    isSuccess = queryImageSize(config, resDir, "SecondDisk", maker.log, out secondDisk);
                     if (!isSuccess)
                     {
                         System.Windows.Forms.MessageBox.Show("Query image size error!");
@@ -126,13 +126,13 @@ namespace ResImageMaker
                 if (args.Length > 1 && args[1].Equals("-filesinfo"))
                 {
                     //save files infomation
-                    if (saveCurFilesInfo(config, resDir, "FirstDisk", quariren.log))
+                    if (saveCurFilesInfo(config, resDir, "FirstDisk", maker.log))
                     {
                         String msg = String.Format("Current \\A Files Info saved!");
                         System.Windows.Forms.MessageBox.Show(msg);
                     }
 
-                    if (saveCurFilesInfo(config, resDir, "SecondDisk", quariren.log))
+                    if (saveCurFilesInfo(config, resDir, "SecondDisk", maker.log))
                     {
                         String msg = String.Format("Current \\B Files Info saved!");
                         System.Windows.Forms.MessageBox.Show(msg);
@@ -143,13 +143,13 @@ namespace ResImageMaker
                 if (args.Length > 1 && args[1].Equals("-cmp"))
                 {
                     //cmp info
-                    if(compareFilesInfo(config, resDir, "FirstDisk", quariren.log) != 0)
+                    if(compareFilesInfo(config, resDir, "FirstDisk", maker.log) != 0)
                     {
                         String msg = String.Format("Current \\A Files changed, see log file!");
                         System.Windows.Forms.MessageBox.Show(msg);
                     }
 
-                    if (compareFilesInfo(config, resDir, "SecondDisk", quariren.log) != 0)
+                    if (compareFilesInfo(config, resDir, "SecondDisk", maker.log) != 0)
                     {
                         String msg = String.Format("Current \\B Files changed, see log file");
                         System.Windows.Forms.MessageBox.Show(msg);
@@ -158,14 +158,14 @@ namespace ResImageMaker
                 }
 
                 //创建镜像
-                if (!makeImage(config, resDir, "FirstDisk", quariren.log))
+                if (!makeImage(config, resDir, "FirstDisk", maker.log))
                     return;
 
                 //创建镜像
-                if (!makeImage(config, resDir, "SecondDisk", quariren.log))
+                if (!makeImage(config, resDir, "SecondDisk", maker.log))
                     return;
 
-                quariren.log.write("\nRes Image make success!");
+                maker.log.write("\nRes Image make success!");
             }
             catch (Exception ex)
             {
